@@ -69,7 +69,7 @@ namespace UnityEngine
         public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
     }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight }
+    public enum TextAnchor { UpperLeft }
 
     public class GUIContent
     {
