@@ -127,8 +127,8 @@ namespace FreeForAllMod
             MoonSharp.Interpreter.DynValue v = args.Count > 0 ? args[0] : null;
             // Only a string sets custom text. Anything else, including "", returns the board to
             // the built-in kill list.
-            string types = v != null && v.Type == MoonSharp.Interpreter.DataType.String ? v.String : null;
-            customBoard = string.IsNullOrEmpty(types) ? null : types;
+            string text = v != null && v.Type == MoonSharp.Interpreter.DataType.String ? v.String : null;
+            customBoard = string.IsNullOrEmpty(text) ? null : text;
             // Dropping the cached text makes the next OnGUI pick up the change at once instead of
             // after its half-second refresh.
             boardText = null;
@@ -273,14 +273,14 @@ namespace FreeForAllMod
         {
             if (!On || am == null || !ready) return;
 
-            List<Actor>[] on = actorsOnTeamField.GetValue(am) as List<Actor>[];
+            List<Actor>[] onTeam = actorsOnTeamField.GetValue(am) as List<Actor>[];
             int[] count = teamCountField.GetValue(am) as int[];
-            if (on == null || count == null || on.Length < 2 || count.Length < 2 || on[0] == null || on[1] == null) return;
+            if (onTeam == null || count == null || onTeam.Length < 2 || count.Length < 2 || onTeam[0] == null || onTeam[1] == null) return;
 
             // Counts are clamped to both the list length and the game's team counter, so indexing
             // list[0..n-1] stays in range.
-            int n1 = Math.Min(on[0].Count, count[0]);
-            int n2 = Math.Min(on[1].Count, count[1]);
+            int n1 = Math.Min(onTeam[0].Count, count[0]);
+            int n2 = Math.Min(onTeam[1].Count, count[1]);
             int per = Math.Max(1, (int)perFrameField.GetValue(am));
             long ab = (long)n1 * n2;
             long t1 = Tri(n1), t2 = Tri(n2);
@@ -288,18 +288,18 @@ namespace FreeForAllMod
             if (tt == 0) return;
             // Same-team pairs against cross-team pairs. With no cross-team pairs (one team empty),
             // the game's own budget is used unchanged.
-            double play = ab > 0 ? (double)tt / ab : 1.0;
+            double ratio = ab > 0 ? (double)tt / ab : 1.0;
             // Example: per = 20 with 10 soldiers per side gives ab = 100 and tt = 45 + 45 = 90, so
-            // play = 0.9 and the budget is ceil(18) = 18. It is capped at 400 per frame and is at
+            // ratio = 0.9 and the budget is ceil(18) = 18. It is capped at 400 per frame and is at
             // least 1.
-            int budget = (int)Math.Min(400, Math.Max(1, Math.Ceiling(per * play)));
+            int budget = (int)Math.Min(400, Math.Max(1, Math.Ceiling(per * ratio)));
             // Continuing that example, b1 = round(18 * 45 / 90) = 9 and b2 = 18 - 9 = 9. A team
             // with any pairs always gets at least 1, so the sum can exceed the budget by one.
             int b1 = t1 > 0 ? Math.Max(1, (int)Math.Round(budget * (double)t1 / tt)) : 0;
             int b2 = t2 > 0 ? Math.Max(1, budget - b1) : 0;
 
-            Step(am, 0, on[0], n1, b1);
-            Step(am, 1, on[1], n2, b2);
+            Step(am, 0, onTeam[0], n1, b1);
+            Step(am, 1, onTeam[1], n2, b2);
         }
 
         /// <summary>
@@ -372,13 +372,13 @@ namespace FreeForAllMod
             Grow(t, Math.Max(i, j) + 1);
 
             bool saw = false;
-            bool hard = false;
+            bool looked = false;
             // Stays 0 for dead or same-vehicle pairs. They are still passed to UpdateSight as "not
             // seen".
             float d = 0f;
             if (!a.dead && !b.dead && !SameVehicle(a, b))
             {
-                hard = true;
+                looked = true;
                 saw = canSee(a, b, ref d);
                 // Hearing is tested only within 50 units. Each side marks the other as heard when
                 // it can be heard itself.
@@ -405,7 +405,7 @@ namespace FreeForAllMod
             updateSight(am, b, a, d, saw);
             // True only when a sight check was actually made, which is what Step counts against
             // its budget.
-            return hard;
+            return looked;
         }
 
         // === Bots go for the bag carrier ===
@@ -613,25 +613,25 @@ namespace FreeForAllMod
             string kind, int expected, string what, out bool done)
         {
             List<CodeInstruction> original = new List<CodeInstruction>(instructions);
-            List<CodeInstruction> n = new List<CodeInstruction>(original);
+            List<CodeInstruction> code = new List<CodeInstruction>(original);
             int replaced = 0;
-            for (int i = 1; i < n.Count; i++)
+            for (int i = 1; i < code.Count; i++)
             {
-                if (!LoadsTeam(n[i - 1])) continue;
-                CodeInstruction compare = n[i];
+                if (!LoadsTeam(code[i - 1])) continue;
+                CodeInstruction compare = code[i];
                 OpCode op = compare.opcode;
-                OpCode flip = OpCodes.Nop;
-                if (kind == "beq" && (op == OpCodes.Beq || op == OpCodes.Beq_S)) flip = OpCodes.Brtrue;
-                else if (kind == "bne" && (op == OpCodes.Bne_Un || op == OpCodes.Bne_Un_S)) flip = OpCodes.Brfalse;
-                else if (kind == "ceq" && op == OpCodes.Ceq) flip = OpCodes.Nop;
+                OpCode branch = OpCodes.Nop;
+                if (kind == "beq" && (op == OpCodes.Beq || op == OpCodes.Beq_S)) branch = OpCodes.Brtrue;
+                else if (kind == "bne" && (op == OpCodes.Bne_Un || op == OpCodes.Bne_Un_S)) branch = OpCodes.Brfalse;
+                else if (kind == "ceq" && op == OpCodes.Ceq) branch = OpCodes.Nop;
                 else continue;
                 CodeInstruction call = new CodeInstruction(OpCodes.Call, sameTeam);
                 // Labels and exception blocks move to the call, so jumps that landed on the old
                 // compare still land on the first replacement instruction.
                 call.labels.AddRange(compare.labels);
                 call.blocks.AddRange(compare.blocks);
-                n[i] = call;
-                if (flip != OpCodes.Nop) n.Insert(i + 1, new CodeInstruction(flip, compare.operand));
+                code[i] = call;
+                if (branch != OpCodes.Nop) code.Insert(i + 1, new CodeInstruction(branch, compare.operand));
                 replaced++;
             }
             // Anything other than exactly the expected count returns the method unchanged and
@@ -643,7 +643,7 @@ namespace FreeForAllMod
                     " team check(s) in the game's code but found " + replaced + ", so it is left as it is (free for all will not switch on).");
                 return original;
             }
-            return n;
+            return code;
         }
     }
 
