@@ -99,7 +99,7 @@ namespace FreeForAllMod
             return On;
         }
 
-        // === The Lua side: ffa.setOn(on) ===
+        // === The Lua side: FreeForAllPlugin.Switch(on, board) ===
         public static MoonSharp.Interpreter.DynValue LuaSwitch(
             MoonSharp.Interpreter.ScriptExecutionContext ctx,
             MoonSharp.Interpreter.CallbackArguments args)
@@ -135,7 +135,7 @@ namespace FreeForAllMod
             return MoonSharp.Interpreter.DynValue.Nil;
         }
 
-        // ffa.setCarrier(actorIndex) - bots moving in on whoever has the bag go for that soldier first.
+        // FreeForAllPlugin.SetCarrier(actorIndex) - bots moving in on whoever has the bag go for that soldier first.
         public static MoonSharp.Interpreter.DynValue LuaSetCarrier(
             MoonSharp.Interpreter.ScriptExecutionContext ctx,
             MoonSharp.Interpreter.CallbackArguments args)
@@ -409,7 +409,7 @@ namespace FreeForAllMod
         }
 
         // === Bots go for the bag carrier ===
-        // On when the bots' target patch is in; the carrier is set by a mode with ffa.setCarrier.
+        // On when the bots' target patch is in; the carrier is set by a mode with FreeForAllPlugin.SetCarrier.
         public static bool CarrierFirst;
         public static Actor Carrier;
 
